@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Stayover
+{
+    public partial class App : Application
+    {
+    }
+}
