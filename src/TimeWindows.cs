@@ -70,14 +70,14 @@ namespace Stayover
             }
             if (!response.IsSuccessStatusCode)
             {
-                // A JSON body with an error string becomes the message. A non-JSON body, such as
+                // A JSON body with an error string becomes the message. Any other body, such as
                 // an HTML page with status 502, yields "Server returned 502".
                 try
                 {
                     using JsonDocument doc = JsonDocument.Parse(text);
                     throw new ApiException(doc.RootElement.GetProperty("error").GetString() ?? "Request failed");
                 }
-                catch (JsonException)
+                catch (Exception e) when (e is not ApiException)
                 {
                     throw new ApiException("Server returned " + ((int)response.StatusCode).ToString());
                 }
