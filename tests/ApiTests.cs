@@ -134,6 +134,19 @@ public sealed class ApiTests : IDisposable
     }
 
     [Fact]
+    public async Task SignOut_ForgetsTokenAndCache()
+    {
+        using (Api api = await SignedIn())
+        {
+            api.SaveCache(new Dashboard());
+            api.Clear();
+            Assert.Equal("", api.Token);
+            Assert.Null(api.Cache());
+        }
+        using (Api api = new()) Assert.Equal("", api.Token);
+    }
+
+    [Fact]
     public void CorruptFiles_StartSignedOutWithNoCache()
     {
         Directory.CreateDirectory(Api.Folder);
