@@ -118,6 +118,8 @@ public sealed class ApiTests : IDisposable
         Assert.Equal("Server returned 502", (await Assert.ThrowsAsync<ApiException>(() => api.Send<Dashboard>("/api/dashboard"))).Message);
         server.Reply(500, "{\"message\":\"down\"}");
         Assert.Equal("Server returned 500", (await Assert.ThrowsAsync<ApiException>(() => api.Send<Dashboard>("/api/dashboard"))).Message);
+        server.Reply(500, "[]");
+        Assert.Equal("Server returned 500", (await Assert.ThrowsAsync<ApiException>(() => api.Send<Dashboard>("/api/dashboard"))).Message);
         server.Reply(200, "null");
         Assert.Equal("Empty server response", (await Assert.ThrowsAsync<Exception>(() => api.Send<Dashboard>("/api/dashboard"))).Message);
         Assert.Equal("t0k3n", api.Token);
