@@ -29,15 +29,15 @@ namespace Stayover
             {
                 Marshal.Copy(data, 0, input.Data, data.Length);
                 bool ok = protect
-                    ? CryptProtectData(ref input, "Stayover session", IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, 1, out Blob p)
-                    : CryptUnprotectData(ref input, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, 1, out p);
+                    ? CryptProtectData(ref input, "Stayover session", IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, 1, out Blob output)
+                    : CryptUnprotectData(ref input, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, 1, out output);
                 // Failure raises a Win32Exception that carries the system error code. The Api
                 // constructor catches it when a session file cannot be decrypted.
                 if (!ok) throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
                 // The output buffer is allocated by the API and is released here with LocalFree
                 // after its bytes are copied out.
-                try { byte[] result = new byte[p.Size]; Marshal.Copy(p.Data, result, 0, result.Length); return result; }
-                finally { LocalFree(p.Data); }
+                try { byte[] result = new byte[output.Size]; Marshal.Copy(output.Data, result, 0, result.Length); return result; }
+                finally { LocalFree(output.Data); }
             }
             finally { Marshal.FreeHGlobal(input.Data); }
         }
