@@ -43,12 +43,12 @@ public sealed class Balance
     /// </summary>
     public long? Cents { get; set; }
     public string BalanceState { get; set; } = "";
-    /// <summary>
-    /// Amount always formats with the en-US culture, so the dollar sign and separators do not
-    /// change with the machine's regional settings.
-    /// </summary>
     public int EntryCount { get; set; }
     /// <summary>USD with cents, or <see cref="BalanceState"/> when no amount is known.</summary>
+    /// <remarks>
+    /// Amount always formats with the en-US culture, so the dollar sign and separators do not
+    /// change with the machine's regional settings.
+    /// </remarks>
     public string Amount => Cents is { } c
         ? (c / 100m).ToString("C2", CultureInfo.GetCultureInfo("en-US"))
         : BalanceState;
