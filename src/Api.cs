@@ -79,7 +79,7 @@ namespace Stayover
                 }
                 catch (Exception e) when (e is not ApiException)
                 {
-                    throw new ApiException("Server returned " + ((int)response.StatusCode).ToString());
+                    throw new ApiException("Server returned " + (int)response.StatusCode);
                 }
             }
             T result = JsonSerializer.Deserialize<T>(text, Json);
